@@ -13,7 +13,7 @@ namespace ServiceCensusCore
     {
         public static List<AppFlowMetadata> GoogleAppFlowMetadataList { get; set; }
 
-        public static AppFlowMetadata GetFlowData(int integrationRecID, string gClientID, string secretKey)
+        public static AppFlowMetadata GetFlowData(int integrationRecID, string gClientID = "", string secretKey = "")
         {
             AppFlowMetadata flowMetadata = null;
 

@@ -57,6 +57,8 @@ namespace ServiceCensusCore
                 
                 routes.MapRoute("vzconfig", "vzconfig/{action}/{id}", new { controller = "Configuration", action = "action" });
                 
+                routes.MapMvcAttributeRoutes();
+
                 routes.MapRoute("Default", "{controller}/{action}/{id}",
                     new { controller = "App", action = "Index", id = UrlParameter.Optional }
                 );

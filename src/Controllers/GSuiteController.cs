@@ -11,7 +11,6 @@ using MqCenCore;
 using MqCenCore.WebRequestEntity;
 using ServiceCensusCore.RequestResponseEntities;
 using ServiceCensusCore.ActionFilters;
-using MqCenCore.ImportRule;
 
 namespace ServiceCensusCore.Controllers
 {
@@ -278,7 +277,7 @@ namespace ServiceCensusCore.Controllers
         public async Task<ActionResult> SyncAll()
         {
             StandardResponse response = await Sync(0, ImportRule.ImportEntityType.Assets, ImportRule.ImportEntityType.Users);
-            return Json(response);
+            return Json(response, JsonRequestBehavior.AllowGet);
         }
 
 
@@ -391,6 +390,7 @@ namespace ServiceCensusCore.Controllers
 
                 if (_censusSess.OpenTrustedSession(logon.User, logon.CenSessionFile, "<trusted-session-key>"))
                 {
+                    gClient.Session = _censusSess;
                     if (gClient.DeprovisionPendingDevices(this))
                     {
                         response.Result = true;

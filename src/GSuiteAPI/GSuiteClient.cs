@@ -9,6 +9,7 @@ using System.IdentityModel.Tokens;
 using Google.Apis.Auth;
 using Google.Apis.Auth.OAuth2.Web;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Auth.OAuth2.Mvc;
 using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using Google.Apis.Sample.MVC4;
@@ -941,7 +942,7 @@ namespace GSuiteAPI
 
         foreach (int id in integrationIDs)
         {
-          DeprovisionPendingDevices_OneIntegration(controller, id, devicesProject);
+          success |= DeprovisionPendingDevices_OneIntegration(controller, id, devicesProject);
         }
 
 
