@@ -13,6 +13,7 @@ for p in 8080 9000 8089; do
     (exec 3<>/dev/tcp/127.0.0.1/$p) 2>/dev/null && { echo "start.sh: port $p on 127.0.0.1 is already in use." >&2; exit 1; }
 done
 mkdir -p "$RUN/tmp"
+cd "$RUN"
 export MONO_IOMAP=all
 
 setsid fastcgi-mono-server4 "/applications=/:$APP,/connect:$ROOT/stubs/connect" /socket=tcp:127.0.0.1:9000 \

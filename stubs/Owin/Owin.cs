@@ -31,12 +31,14 @@ namespace Owin
         public static void SetDefaultSignInAsAuthenticationType(this IAppBuilder app, string authenticationType) =>
             app.Properties["DefaultSignInAsAuthenticationType"] = authenticationType;
 
-        public static IAppBuilder UseCookieAuthentication(this IAppBuilder app, CookieAuthenticationOptions options) => Use(app, options);
+        public static IAppBuilder UseCookieAuthentication(this IAppBuilder app, CookieAuthenticationOptions options) => Use(app, options, "cookie authentication " + options.AuthenticationType);
 
-        public static IAppBuilder UseOpenIdConnectAuthentication(this IAppBuilder app, OpenIdConnectAuthenticationOptions options) => Use(app, options);
+        public static IAppBuilder UseOpenIdConnectAuthentication(this IAppBuilder app, OpenIdConnectAuthenticationOptions options) =>
+            Use(app, options, $"OpenID Connect: ClientId={options.ClientId}, Authority={options.Authority}, RedirectUri={options.RedirectUri}");
 
-        static IAppBuilder Use(IAppBuilder app, object options)
+        static IAppBuilder Use(IAppBuilder app, object options, string registered)
         {
+            Console.WriteLine("OWIN stand-in registered " + registered);
             (app as AppBuilder)?.Middleware.Add(options);
             return app;
         }

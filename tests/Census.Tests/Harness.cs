@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
+using System.Configuration.Internal;
 using System.IO;
+using System.Reflection;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
@@ -23,6 +26,14 @@ namespace Census.Tests
         static Harness()
         {
             ServiceCensusCore.RouteConfig.RegisterRoutes(RouteTable.Routes);
+            // Once started, Mono's System.Web serves the configuration (from no web.config here), so the app settings are served from here.
+            NameValueCollection settings = new NameValueCollection { ["ServerFolder"] = "server", ["WebTemplatesFolder"] = "../../../src/Templates", ["PublicURL"] = "http://127.0.0.1:8080" };
+            foreach (string name in new[] { "GoogleAuthUri=o/oauth2/auth", "GoogleTokenUri=token", "GoogleRevokeUri=revoke", "GoogleDirectoryBaseUri=admin/directory/v1/" })
+            {
+                settings[name.Split('=')[0]] = "http://127.0.0.1:18089/" + name.Split('=')[1];
+            }
+            MethodInfo change = typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            change.Invoke(null, new object[] { new AppSettingsSystem(settings, (IInternalConfigSystem)typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)) });
         }
 
         public static string Folder => BRAVOVIOInstallationPaths.ServerFolder();
@@ -57,6 +68,16 @@ namespace Census.Tests
             Assert.True(invoker.EndInvokeAction(result), "no action " + action);
             return context.FakeResponse;
         }
+    }
+
+    class AppSettingsSystem : IInternalConfigSystem
+    {
+        readonly NameValueCollection _settings;
+        readonly IInternalConfigSystem _inner;
+        public AppSettingsSystem(NameValueCollection settings, IInternalConfigSystem inner) { _settings = settings; _inner = inner; }
+        public object GetSection(string name) => name == "appSettings" ? _settings : _inner.GetSection(name);
+        public void RefreshConfig(string name) => _inner.RefreshConfig(name);
+        public bool SupportsUserConfig => false;
     }
 
     public class FakeSession : HttpSessionStateBase
@@ -104,6 +125,7 @@ namespace Census.Tests
             QueryString = HttpUtility.ParseQueryString(query);
         }
 
+        public override void ValidateInput() { }
         public override string HttpMethod => _method;
         public override NameValueCollection QueryString { get; }
         public override NameValueCollection Form { get; } = new NameValueCollection();
@@ -137,6 +159,13 @@ namespace Census.Tests
         public override string[] AllKeys => new string[0];
     }
 
+    /// <summary>What [Authorize] sets on the cache policy of an authorized request.</summary>
+    public class FakeCache : HttpCachePolicyBase
+    {
+        public override void SetProxyMaxAge(TimeSpan delta) { }
+        public override void AddValidationCallback(HttpCacheValidateHandler handler, object data) { }
+    }
+
     public class FakeResponse : HttpResponseBase
     {
         readonly MemoryStream _output = new MemoryStream();
@@ -147,7 +176,7 @@ namespace Census.Tests
         public override Encoding ContentEncoding { get; set; } = Encoding.UTF8;
         public override HttpCookieCollection Cookies { get; } = new HttpCookieCollection();
         public override Stream OutputStream => _output;
-        public override HttpCachePolicyBase Cache => null;
+        public override HttpCachePolicyBase Cache { get; } = new FakeCache();
         public override void Write(string s) { byte[] b = Encoding.UTF8.GetBytes(s); _output.Write(b, 0, b.Length); }
         public override void Redirect(string url, bool endResponse) { RedirectLocation = url; StatusCode = 302; }
         public override void AppendHeader(string name, string value) { }

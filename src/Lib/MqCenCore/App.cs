@@ -3,14 +3,14 @@ using System.Linq;
 
 namespace MqCenCore
 {
-    /// <summary>The agents' output files: rootFolder/HTTPID/ID/file.</summary>
+    /// <summary>The agents' output files: rootFolder/HTTPID/ID/file. Off Windows, a root such as C:\a is the folder C:/a under the working folder.</summary>
     public class VAMClientFileMgr
     {
         readonly string _rootFolder;
 
         public VAMClientFileMgr(string rootFolder)
         {
-            _rootFolder = rootFolder;
+            _rootFolder = rootFolder.Replace('\\', Path.DirectorySeparatorChar);
         }
 
         static bool IsPlainName(string name) => !string.IsNullOrWhiteSpace(name) && name != "." && name != ".." && name.IndexOfAny(Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':' }).ToArray()) < 0;
