@@ -30,7 +30,6 @@ namespace VNDBUtils
 
         public string Table { get; set; }
         public string Columns { get; set; } = "*";
-        public string Where { get; set; } = "";
         public string OrderBy { get; set; } = "";
         public int TopN { get; set; }
 
@@ -46,10 +45,9 @@ namespace VNDBUtils
 
         public override string ToString()
         {
-            List<string> where = _conditions.Select((c, i) => $"[{c.Key}] = @p{i}").ToList();
-            if (Where != "") where.Add("(" + Where + ")");
+            string[] where = _conditions.Select((c, i) => $"[{c.Key}] = @p{i}").ToArray();
             return $"SELECT {Columns} FROM [{Table}]"
-                + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "")
+                + (where.Length > 0 ? " WHERE " + string.Join(" AND ", where) : "")
                 + (OrderBy != "" ? " ORDER BY " + OrderBy : "")
                 + (TopN > 0 ? " LIMIT " + TopN : "");
         }
@@ -66,7 +64,7 @@ namespace VNDBUtils
     /// <summary>A census data store; main and history data are kept in the same database.</summary>
     public class VNDataStore
     {
-        public enum DataStoreType { Main, History }
+        public enum DataStoreType { History }
 
         public SqliteConnection Connection { get; }
 

@@ -14,7 +14,6 @@ namespace MqCenCore
     public class MqCensusSessionCore
     {
         public VNDataStore Store { get; private set; }
-        public string UserName { get; private set; }
         public ProjectCollection Projects { get; private set; }
         public SettingCollection Settings { get; private set; }
         public MqCensusSessionCore CenSessionApp => this;
@@ -47,7 +46,6 @@ namespace MqCenCore
                     CloseSession();
                     return false;
                 }
-                UserName = user;
                 return true;
             }
             catch (Exception ex)

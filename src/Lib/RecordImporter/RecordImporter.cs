@@ -69,14 +69,12 @@ namespace RecordImporter
     {
         readonly VNProject _users;
 
-        public ImportRule Rule { get; }
         public ImportRuleDefinition ImpRuleDefinition { get; }
         public ICustomDataConverter CustomConverter { get; set; }
 
         public UserImportRule(MqCensusSessionCore session, ImportRule rule)
         {
             _users = session.Projects.GetUsersProject();
-            Rule = rule;
             ImpRuleDefinition = new ImportRuleDefinition(_users);
         }
 
