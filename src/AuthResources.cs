@@ -12,24 +12,28 @@ namespace ServiceCensusCore
     public static class AuthResources
     {
         public static List<AppFlowMetadata> GoogleAppFlowMetadataList { get; set; }
+        private static readonly object _listLock = new object();
 
         public static AppFlowMetadata GetFlowData(int integrationRecID, string gClientID = "", string secretKey = "")
         {
             AppFlowMetadata flowMetadata = null;
 
-            if (GoogleAppFlowMetadataList == null)
+            lock (_listLock)
             {
-                GoogleAppFlowMetadataList = new List<AppFlowMetadata>();
-            }
+                if (GoogleAppFlowMetadataList == null)
+                {
+                    GoogleAppFlowMetadataList = new List<AppFlowMetadata>();
+                }
 
-            // When an entry already exists, gClientID and secretKey are ignored. New credentials
-            // take effect only after ClearFlowData.
-            flowMetadata = GoogleAppFlowMetadataList.FirstOrDefault(x => x.VZIntegrationRecID == integrationRecID);
+                // When an entry already exists, gClientID and secretKey are ignored. New credentials
+                // take effect only after ClearFlowData.
+                flowMetadata = GoogleAppFlowMetadataList.FirstOrDefault(x => x.VZIntegrationRecID == integrationRecID);
 
-            if (flowMetadata == null)
-            {
-                flowMetadata = new AppFlowMetadata(gClientID, secretKey, integrationRecID);
-                GoogleAppFlowMetadataList.Add(flowMetadata);
+                if (flowMetadata == null)
+                {
+                    flowMetadata = new AppFlowMetadata(gClientID, secretKey, integrationRecID);
+                    GoogleAppFlowMetadataList.Add(flowMetadata);
+                }
             }
 
             return flowMetadata;
@@ -38,14 +42,17 @@ namespace ServiceCensusCore
         public static void ClearFlowData(int integrationRecID)
         {
             // Clearing an unknown ID, or clearing before any flow exists, does nothing.
-            if (GoogleAppFlowMetadataList != null)
+            lock (_listLock)
             {
-                AppFlowMetadata flowMetadata = GoogleAppFlowMetadataList.FirstOrDefault(x => x.VZIntegrationRecID == integrationRecID);
-
-                if (flowMetadata != null)
+                if (GoogleAppFlowMetadataList != null)
                 {
-                    GoogleAppFlowMetadataList.Remove(flowMetadata);
-                    flowMetadata = null;
+                    AppFlowMetadata flowMetadata = GoogleAppFlowMetadataList.FirstOrDefault(x => x.VZIntegrationRecID == integrationRecID);
+
+                    if (flowMetadata != null)
+                    {
+                        GoogleAppFlowMetadataList.Remove(flowMetadata);
+                        flowMetadata = null;
+                    }
                 }
             }
         }

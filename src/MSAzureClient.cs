@@ -76,7 +76,7 @@ namespace ServiceCensusCore
         {
             try
             {
-                IdentityModelEventSource.ShowPII = true;
+                IdentityModelEventSource.ShowPII = false;
 
                 // The OpenID Connect identity is signed in under the "Cookies" type. This must
                 // match the cookie middleware registered next, whose default authentication type

@@ -48,7 +48,7 @@ namespace ServiceCensusCore
 
             html = html.Replace("%1", type);
             html = html.Replace("%2", fld.ID.ToString());
-            html = html.Replace("%3", fld.Caption);
+            html = html.Replace("%3", HttpUtility.HtmlEncode(fld.Caption));
             html = html.Replace("%4", onOff);
 
             return html;

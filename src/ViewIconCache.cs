@@ -16,6 +16,7 @@ namespace ServiceCensusCore
     {
         private static List<ViewDisplayPic> _defaultViewIcons;
         private static List<ViewDisplayPic> _uploadedIcons;
+        private static readonly object _uploadedIconsLock = new object();
 
         public ViewIconCache(List<ViewDisplayPic> defaultViewIcons, List<ViewDisplayPic> uploadedIcons)
         {
@@ -112,21 +113,27 @@ namespace ServiceCensusCore
             {
                 // Null icons are skipped. For each project and ID pair, the first stored icon is
                 // kept and later ones are ignored.
-                if (!_uploadedIcons.Exists(x => (x.ProjectID == project) && (x.RecordID == id)))
+                lock (_uploadedIconsLock)
                 {
-                    viewDisplayPic.ProjectID = project;
-                    viewDisplayPic.RecordID = id;
-                    MqEventLog.LogInformation("Storing " + viewDisplayPic.Path + " for " + project + "." + id, MqEventLog.EventLogLevel.VerboseDebug1);
-                    _uploadedIcons.Add(viewDisplayPic);
+                    if (!_uploadedIcons.Exists(x => (x.ProjectID == project) && (x.RecordID == id)))
+                    {
+                        viewDisplayPic.ProjectID = project;
+                        viewDisplayPic.RecordID = id;
+                        MqEventLog.LogInformation("Storing " + viewDisplayPic.Path + " for " + project + "." + id, MqEventLog.EventLogLevel.VerboseDebug1);
+                        _uploadedIcons.Add(viewDisplayPic);
+                    }
                 }
             }
         }
 
         private void UnstoreUploadedIcon(int project, int id)
         {
-            if (_uploadedIcons.Exists(x => (x.ProjectID == project) && (x.RecordID == id)))
+            lock (_uploadedIconsLock)
             {
-                _uploadedIcons.RemoveAll(x => (x.ProjectID == project) && (x.RecordID == id));
+                if (_uploadedIcons.Exists(x => (x.ProjectID == project) && (x.RecordID == id)))
+                {
+                    _uploadedIcons.RemoveAll(x => (x.ProjectID == project) && (x.RecordID == id));
+                }
             }
         }
     }

@@ -10,6 +10,7 @@ using MqUtilsNET;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Mvc;
 
 namespace ServiceCensusCore.Controllers
@@ -26,7 +27,7 @@ namespace ServiceCensusCore.Controllers
             {
                 var details = errorResponse.Error + ", " + errorResponse.ErrorDescription + "," + errorResponse.ErrorUri;
                 MqEventLog.LogError(details);
-                return Content("Error: " + details);
+                return Content("Error: " + HttpUtility.HtmlEncode(details));
             }
             catch (Exception ex)
             {

@@ -104,10 +104,11 @@ namespace ServiceCensusCore.Controllers
 
 
         [HttpPost]
+        [Authorize]
         public async Task<StandardResponse> UpdateDevicesOU(RequestSetDevicesOU request)
         {
             MqEventLog.LogInformation(string
-                .Concat("Move assset id:", request.Devices[0], " to OU:", request.OU),
+                .Concat("Move assset id:", request.Devices?.FirstOrDefault(), " to OU:", request.OU),
                 MqEventLog.EventLogLevel.Debug, "UpdateDevicesOU",
                 @"V:\Main\Dlls\ServiceCensusCore\Controllers\GSuiteController.cs");
 
@@ -118,7 +119,7 @@ namespace ServiceCensusCore.Controllers
 
             try
             {
-                //this is designed to be run by a site admin. Therefore there is no filter for them.  We need to open a trusted connection and grant 
+                //this is designed to be run by a signed-in site admin ([Authorize]).  We need to open a trusted connection and grant 
                 //account is acting as the data.
                 var gClient = new GSuiteClient();
                 var logon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
@@ -133,8 +134,8 @@ namespace ServiceCensusCore.Controllers
                     if (assetRecord != null)
                     {
                         int recIntegrationID = assetRecord.GetFieldValueL(Asset.DtsFields.IntegrationSource);
-                        response = await gClient.OpenDirectoryService(_censusSess, this, recIntegrationID);
-                        if (response.Result)
+                        var openResult = await gClient.OpenDirectoryService(_censusSess, this, recIntegrationID);
+                        if (openResult.Result)
                         {
                             var googleDevices = assetRecord.GetFieldValueS(Asset.DtsFields.ExternalID);
                             MqEventLog.LogInformation(string.Concat(@"Directory Service opened, setting Google devices:", googleDevices,
@@ -148,6 +149,10 @@ namespace ServiceCensusCore.Controllers
                                 response.Redirect = "";
                                 response.Message = "OUs updated";
                             }
+                        }
+                        else
+                        {
+                            response = openResult;
                         }
                         gClient = null;
                     }
@@ -164,6 +169,7 @@ namespace ServiceCensusCore.Controllers
         }
 
         [HttpPost]
+        [Authorize]
         public async Task<StandardResponse> OnLostDevices(RequestSetDevicesOU request)
         {
             StandardResponse response = new StandardResponse();
@@ -178,7 +184,7 @@ namespace ServiceCensusCore.Controllers
                     MqEventLog.EventLogLevel.Debug, "OnLostDevices",
                     @"V:\Main\Dlls\ServiceCensusCore\Controllers\GSuiteController.cs");
 
-                //this is designed to be run by a site admin. Therefore there is no filter for them.  We need to open a trusted connection and grant 
+                //this is designed to be run by a signed-in site admin ([Authorize]).  We need to open a trusted connection and grant 
                 //account is acting as the data.
                 var lostDeviceAssetID = request.Devices[0].IfNullL();
 
@@ -194,8 +200,8 @@ namespace ServiceCensusCore.Controllers
                         if (assetRecord != null)
                         {
                             int recIntegrationID = assetRecord.GetFieldValueL(Asset.DtsFields.IntegrationSource);
-                            response = await gClient.OpenDirectoryService(_censusSess, this, recIntegrationID);
-                            if (response.Result)
+                            var openResult = await gClient.OpenDirectoryService(_censusSess, this, recIntegrationID);
+                            if (openResult.Result)
                             {
                                 var lostDeviceOU = gClient.LostOU();
                                 var googleDevices = assetRecord.GetFieldValueS(Asset.DtsFields.ExternalID);
@@ -226,6 +232,10 @@ namespace ServiceCensusCore.Controllers
                                     }
                                 }
                             }
+                            else
+                            {
+                                response = openResult;
+                            }
                             gClient = null;
                         }
                         assetRecord = null;
@@ -243,6 +253,7 @@ namespace ServiceCensusCore.Controllers
 
         // Reset or create action, called from admin or Assets Import
         [HttpGet]
+        [Authorize]
         public StandardResponse Reset(int integrationRecID)
         {
             StandardResponse result = new StandardResponse();
@@ -252,18 +263,19 @@ namespace ServiceCensusCore.Controllers
 
             try
             {
-                //this is designed to be run by a site admin. Therefore there is no filter for them.  We need to open a trusted connection and grant 
+                //this is designed to be run by a signed-in site admin ([Authorize]).  We need to open a trusted connection and grant 
                 //account is acting as the data.
                 MqCensusSessionCore _censusSess = new MqCensusSessionCore();
                 var logon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                _censusSess.OpenTrustedSession(logon.User, logon.CenSessionFile, "<trusted-session-key>");
+                if (_censusSess.OpenTrustedSession(logon.User, logon.CenSessionFile, "<trusted-session-key>"))
+                {
+                    var gClient = new GSuiteClient();
+                    gClient.Reset(_censusSess, integrationRecID);
 
-                var gClient = new GSuiteClient();
-                gClient.Reset(_censusSess, integrationRecID);
-
-                result.Result = true;
-                result.Redirect = "";
-                result.Message = "";
+                    result.Result = true;
+                    result.Redirect = "";
+                    result.Message = "";
+                }
                 _censusSess.CloseSession();
             }
             catch (Exception ex)
@@ -318,6 +330,10 @@ namespace ServiceCensusCore.Controllers
                         gClient = null;
                     }
                 }
+                else
+                {
+                    response = new StandardResponse { Result = false, Redirect = "/connect/GSuite/NotEnabled.htm", Message = "See event log for more information." };
+                }
 
                 _censusSess.CloseSession();
                 _censusSess = null;
@@ -330,6 +346,7 @@ namespace ServiceCensusCore.Controllers
             return response;
         }
 
+        [Authorize]
         public async Task<ActionResult> UpdateDevice(AssetBase asset)
         {
             MqEventLog.LogInformation(string
@@ -373,6 +390,7 @@ namespace ServiceCensusCore.Controllers
 
 
         [HttpPost]
+        [Authorize]
         public async Task<StandardResponse> DeprovisionPendingDevices()
         {
             StandardResponse response = new StandardResponse();
@@ -382,7 +400,7 @@ namespace ServiceCensusCore.Controllers
 
             try
             {
-                //this is designed to be run by a site admin. Therefore there is no filter for them.  We need to open a trusted connection and grant 
+                //this is designed to be run by a signed-in site admin ([Authorize]).  We need to open a trusted connection and grant 
                 //account is acting as the data.
                 var gClient = new GSuiteClient();
                 var logon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());

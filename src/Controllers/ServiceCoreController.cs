@@ -37,6 +37,7 @@ namespace ServiceCensusCore.Controllers
 
         [Route("Resources/FindRecordsByLocation")]
         [HttpPost]
+        [Authorize]
         public ActionResult FindRecordsByLocation(FindIdRequest request)
         {
             var operationResult = new OperationResult<FindIdResponse>();
@@ -49,7 +50,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     MqCensusSessionCore mqSession = new MqCensusSessionCore();
                     VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (mqSession.OpenTrustedSession(request.UserName, logonFile.CenSessionFile, "YOUR_APP_TOKEN"))
+                    if (mqSession.OpenTrustedSession(User.Identity.Name, logonFile.CenSessionFile, "YOUR_APP_TOKEN"))
                     {
                         VNProject project = mqSession.OpenProject(request.ProjectName);
                         FieldValueCollection fieldVals = new FieldValueCollection(project);
@@ -90,6 +91,7 @@ namespace ServiceCensusCore.Controllers
 
         [Route("Resources/UpdateFields")]
         [HttpPost]
+        [Authorize]
         public OperationResult UpdateFields(RecordFieldsRequest request)
         {
             var response = new OperationResult();
@@ -99,7 +101,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     MqCensusSessionCore mqSession = new MqCensusSessionCore();
                     VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (mqSession.OpenTrustedSession(request.UserName, logonFile.CenSessionFile, "YOUR_APP_TOKEN"))
+                    if (mqSession.OpenTrustedSession(User.Identity.Name, logonFile.CenSessionFile, "YOUR_APP_TOKEN"))
                     {
                         VNProject usrProject = mqSession.OpenProject(request.ProjectName);
                         DtsRecord rec = usrProject.Records.GetRecord(request.RecordId);

@@ -130,7 +130,7 @@ namespace GSuiteAPI
             // Iterate through each page of the list and process the response.
             if (devices != null)
             {
-              while (devices != null)
+              while (devices?.Chromeosdevices != null)
               {
                 ExtDataConversionParams convParameters = new ExtDataConversionParams()
                 {
@@ -479,7 +479,7 @@ namespace GSuiteAPI
       bool isValid = false;
       try
       {
-        Task<Payload> validationTask = GoogleJsonWebSignature.ValidateAsync(token);
+        Task<Payload> validationTask = GoogleJsonWebSignature.ValidateAsync(token, new GoogleJsonWebSignature.ValidationSettings { Audience = new[] { GlobalVariables.Get(GLOBAL_GOOGLE_CLIENTID) } });
         if (validationTask.Wait(10000))
         {
           MqEventLog.LogInformation("token validated with result:" + validationTask.Result);
@@ -504,7 +504,7 @@ namespace GSuiteAPI
       bool success = false;
 
 
-      MqEventLog.LogInformation("Directory Service opened, setting devices:" + devices[0] + " to OU:" + newOU + "\nCount:" + devices.Count);
+      MqEventLog.LogInformation("Directory Service opened, setting devices:" + devices.FirstOrDefault() + " to OU:" + newOU + "\nCount:" + devices.Count);
       try
       {
         ChromeOsMoveDevicesToOu moveDevServData = new ChromeOsMoveDevicesToOu();
@@ -571,7 +571,7 @@ namespace GSuiteAPI
         IList<OrgUnit> ous = ouListReq.Execute().OrganizationUnits;
         Field orgUnitsField = _session.Projects.Get(VNProject.ProjTemplate.AssetsTemp).Fields.GetField(Asset.DtsFields.Organizational_Unit);
         ChoiceTable ouChoices = orgUnitsField.ChoiceValues;
-        foreach (OrgUnit ou in ous)
+        foreach (OrgUnit ou in ous ?? new List<OrgUnit>())
         {
           string ouPath = ou.OrgUnitPath;
           if (!ouChoices.ValueExists(ouPath))
@@ -972,7 +972,7 @@ namespace GSuiteAPI
           {
             if (!isAuthenticated)
             {
-              Task<StandardResponse> taskResult = this.OpenDirectoryService(_session, controller, integrationRecID);
+              Task<StandardResponse> taskResult = Task.Run(() => this.OpenDirectoryService(_session, controller, integrationRecID));
               if (taskResult.Wait(10000))
                 isAuthenticated = taskResult.Result.Result;
             }

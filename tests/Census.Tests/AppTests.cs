@@ -70,6 +70,7 @@ namespace Census.Tests
             OpenIdConnectAuthenticationOptions oidc = app.Middleware.OfType<OpenIdConnectAuthenticationOptions>().Single();
             Assert.Single(app.Middleware.OfType<CookieAuthenticationOptions>());
             Assert.Equal(new[] { "azure-client", "https://login.example/t1/v2.0", "http://127.0.0.1:8080/MSAuth/GetIdentity" }, new[] { oidc.ClientId, oidc.Authority, oidc.RedirectUri });
+            Assert.False(Microsoft.IdentityModel.Logging.IdentityModelEventSource.ShowPII);
             Setting("EnableForIdentityAuth", "0");
             Assert.Empty(Start().Middleware);
         }
@@ -142,9 +143,10 @@ namespace Census.Tests
         [Fact]
         public void SlidersAreRenderedOnePerValueWithTheSelectedOnesChecked()
         {
-            string html = new MultiChoiceUI().GetHTML(new List<FieldSimple> { new FieldSimple { ID = 1, Caption = "Red" }, new FieldSimple { ID = 2, Caption = "Green" }, new FieldSimple { ID = 3, Caption = "Blue" } }, new List<string> { "2" }, "color");
+            string html = new MultiChoiceUI().GetHTML(new List<FieldSimple> { new FieldSimple { ID = 1, Caption = "Red" }, new FieldSimple { ID = 2, Caption = "Green" }, new FieldSimple { ID = 3, Caption = "Blue & <b>Navy</b>" } }, new List<string> { "2" }, "color");
             Assert.Equal(3, html.Split(new[] { "<input" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("name=\"color\" value=\"2\" checked /><span>Green</span>", html);
+            Assert.Contains("<span>Blue &amp; &lt;b&gt;Navy&lt;/b&gt;</span>", html);
             Assert.Single(html.Split(new[] { "checked" }, StringSplitOptions.None).Skip(1));
         }
     }

@@ -85,7 +85,7 @@ namespace Census.Tests
             return JObject.Parse(c.DownloadString(GoogleStandIn.Url + "admin/directory/v1/customer/C01abc123/devices/chromeos"))["chromeosdevices"].First(d => (string)d["deviceId"] == id);
         }
 
-        static string Post(string action, string json) => Harness.Call(new GSuiteController(), action, method: "POST", json: json).Text;
+        static string Post(string action, string json, string user = "admin") => Harness.Call(new GSuiteController(), action, method: "POST", json: json, user: user).Text;
 
         [Fact]
         public void SyncDevicesAsksConsentThenWritesDevicesPageByPageAndAddsOUs()
@@ -133,6 +133,7 @@ namespace Census.Tests
         {
             Assert.Equal("Error: , ,", Harness.Call(new AuthCallbackController(), "IndexAsync", route: new { id = "1" }).Text);
             Assert.Matches("^Error: .*invalid_grant", Harness.Call(new AuthCallbackController(), "IndexAsync", "code=bad&state=x", route: new { id = "1" }).Text);
+            Assert.Equal("Error: access_denied, Tom &amp; Jerry,", Harness.Call(new AuthCallbackController(), "IndexAsync", "error=access_denied&error_description=Tom %26 Jerry", route: new { id = "1" }).Text);
             Assert.Null(Token);
             Connect();
         }
@@ -155,8 +156,14 @@ namespace Census.Tests
         public void UpdateDevicesOUMovesTheAssetsDevice()
         {
             Connect();
+            Assert.Equal("", Post("UpdateDevicesOU", "{\"Devices\":[\"1\"],\"OU\":\"/Staff\"}", user: null));
+            Assert.Equal("/Students", (string)Device("dev-001")["orgUnitPath"]);
             Assert.Contains("OUs updated", Post("UpdateDevicesOU", "{\"Devices\":[\"1\"],\"OU\":\"/Staff\"}"));
             Assert.Equal("/Staff", (string)Device("dev-001")["orgUnitPath"]);
+            // Access withdrawn in Google: the directory still opens with the stored token, the move fails.
+            TokenResponse token = new GSuiteDataStore(1).GetAsync<TokenResponse>("integration1").Result;
+            foreach (string t in new[] { token.AccessToken, token.RefreshToken }) new WebClient().UploadString(GoogleStandIn.Url + "revoke?token=" + t, "");
+            Assert.Contains("\"Result\":false", Post("UpdateDevicesOU", "{\"Devices\":[\"1\"],\"OU\":\"/Students\"}"));
         }
 
         [Fact]
@@ -165,6 +172,8 @@ namespace Census.Tests
             Connect();
             Assert.Contains("Disabled", Post("OnLostDevices", "{\"Devices\":[\"2\"]}"));
             Assert.Equal("DISABLED", (string)Device("dev-002")["status"]);
+            Add(VNProject.ProjTemplate.Assets, "Name=CB4;ExternalID=dev-gone;IntegrationSource=1");
+            Assert.Contains("\"Result\":false", Post("OnLostDevices", "{\"Devices\":[\"4\"]}"));
             Set(VNProject.ProjTemplate.CK_PreStruct_ConfigurationItems, 1, "LostOU=/Lost");
             Assert.Contains("OU updated", Post("OnLostDevices", "{\"Devices\":[\"3\"]}"));
             Assert.Equal("/Lost", (string)Device("dev-003")["orgUnitPath"]);
@@ -174,7 +183,9 @@ namespace Census.Tests
         public void ResetClearsTheStoredToken()
         {
             Connect();
-            Assert.Contains("\"Result\":true", Harness.Call(new GSuiteController(), "Reset", "integrationRecID=1").Text);
+            Assert.Equal(401, Harness.Call(new GSuiteController(), "Reset", "integrationRecID=1").StatusCode);
+            Assert.NotNull(Token);
+            Assert.Contains("\"Result\":true", Harness.Call(new GSuiteController(), "Reset", "integrationRecID=1", user: "admin").Text);
             Assert.Null(Token);
             Assert.StartsWith(GoogleStandIn.Url, Harness.Call(new GSuiteController(), "SyncDevices", route: new { id = 1 }).RedirectLocation);
         }
@@ -184,7 +195,7 @@ namespace Census.Tests
         {
             Connect();
             Set(VNProject.ProjTemplate.CK_PreStruct_ConfigurationItems, 1, "UserFieldToMap=UserName");
-            Harness.Call(new GSuiteController(), "UpdateDevice", "ID=1&ExternalID=dev-001&AssetTag=T-1&Notes=n1&Location=6&AllocatedToPerson=2");
+            Harness.Call(new GSuiteController(), "UpdateDevice", "ID=1&ExternalID=dev-001&AssetTag=T-1&Notes=n1&Location=6&AllocatedToPerson=2", user: "admin");
             JToken d = Device("dev-001");
             Assert.Equal("T-1;n1;Main Campus;admin", $"{d["annotatedAssetId"]};{d["notes"]};{d["annotatedLocation"]};{d["annotatedUser"]}");
         }

@@ -42,6 +42,8 @@ namespace Census.Tests
             Assert.Equal("", Value(3, F.LastAudit));
             Assert.Equal(@"{""Data"":null,""Result"":false,""ErrorCodes"":[""InvalidInputs: UserName is required.""]}",
                 Post("FindRecordsByLocation", @"{UserName:'',ProjectName:'Assets',Location:'6'}").Text);
+            Assert.Equal(401, Harness.Call(new ServiceCoreController(), "FindRecordsByLocation", method: "POST", json: @"{UserName:'admin',ProjectName:'Assets',Location:'7'}").StatusCode);
+            Assert.Equal("", Value(3, F.LastAudit));
         }
 
         [Fact]
@@ -51,6 +53,8 @@ namespace Census.Tests
             Assert.Equal(@"{""Result"":true,""ErrorCodes"":null}", Post("UpdateFields", $"{{UserName:'admin',ProjectName:'Assets',RecordId:{id},fieldValues:{{Model:'XPS','9':'Main Campus'}}}}").Text);
             Assert.Equal("XPS", Value(id, F.Model));
             Assert.Equal("6", Value(id, F.Location));
+            Assert.Equal(401, Harness.Call(new ServiceCoreController(), "UpdateFields", method: "POST", json: $"{{UserName:'admin',ProjectName:'Assets',RecordId:{id},fieldValues:{{Model:'X'}}}}").StatusCode);
+            Assert.Equal("XPS", Value(id, F.Model));
         }
 
         [Fact]
