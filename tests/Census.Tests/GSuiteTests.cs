@@ -62,7 +62,9 @@ namespace Census.Tests
             return v;
         }
 
-        static string Token => new GSuiteDataStore(1).GetAsync<TokenResponse>("integration1").Result?.AccessToken;
+        static TokenResponse StoredToken => new GSuiteDataStore(1).GetAsync<TokenResponse>("integration1").Result;
+
+        static string Token => StoredToken?.AccessToken;
 
         /// <summary>Follows the consent redirect to the callback, which stores the token and redirects back.</summary>
         static void Connect()
@@ -161,8 +163,7 @@ namespace Census.Tests
             Assert.Contains("OUs updated", Post("UpdateDevicesOU", "{\"Devices\":[\"1\"],\"OU\":\"/Staff\"}"));
             Assert.Equal("/Staff", (string)Device("dev-001")["orgUnitPath"]);
             // Access withdrawn in Google: the directory still opens with the stored token, the move fails.
-            TokenResponse token = new GSuiteDataStore(1).GetAsync<TokenResponse>("integration1").Result;
-            foreach (string t in new[] { token.AccessToken, token.RefreshToken }) new WebClient().UploadString(GoogleStandIn.Url + "revoke?token=" + t, "");
+            foreach (string t in new[] { Token, StoredToken.RefreshToken }) new WebClient().UploadString(GoogleStandIn.Url + "revoke?token=" + t, "");
             Assert.Contains("\"Result\":false", Post("UpdateDevicesOU", "{\"Devices\":[\"1\"],\"OU\":\"/Students\"}"));
         }
 

@@ -17,8 +17,8 @@ namespace Census.Tests
             _assets = Harness.Open().OpenProject("Assets");
         }
 
-        static FakeResponse Post(string action, string json, string project = "Assets") =>
-            Harness.Call(new ServiceCoreController(), action, method: "POST", json: json, user: "admin", route: new { project });
+        static FakeResponse Post(string action, string json, string project = "Assets", string user = "admin") =>
+            Harness.Call(new ServiceCoreController(), action, method: "POST", json: json, user: user, route: new { project });
 
         static FakeResponse Get(string action, string query, string project = "Assets", string user = "admin", object id = null) =>
             Harness.Call(new ServiceCoreController(), action, query, user: user, route: new { project, id });
@@ -42,7 +42,7 @@ namespace Census.Tests
             Assert.Equal("", Value(3, F.LastAudit));
             Assert.Equal(@"{""Data"":null,""Result"":false,""ErrorCodes"":[""InvalidInputs: UserName is required.""]}",
                 Post("FindRecordsByLocation", @"{UserName:'',ProjectName:'Assets',Location:'6'}").Text);
-            Assert.Equal(401, Harness.Call(new ServiceCoreController(), "FindRecordsByLocation", method: "POST", json: @"{UserName:'admin',ProjectName:'Assets',Location:'7'}").StatusCode);
+            Assert.Equal(401, Post("FindRecordsByLocation", @"{UserName:'admin',ProjectName:'Assets',Location:'7'}", user: null).StatusCode);
             Assert.Equal("", Value(3, F.LastAudit));
         }
 
@@ -53,7 +53,7 @@ namespace Census.Tests
             Assert.Equal(@"{""Result"":true,""ErrorCodes"":null}", Post("UpdateFields", $"{{UserName:'admin',ProjectName:'Assets',RecordId:{id},fieldValues:{{Model:'XPS','9':'Main Campus'}}}}").Text);
             Assert.Equal("XPS", Value(id, F.Model));
             Assert.Equal("6", Value(id, F.Location));
-            Assert.Equal(401, Harness.Call(new ServiceCoreController(), "UpdateFields", method: "POST", json: $"{{UserName:'admin',ProjectName:'Assets',RecordId:{id},fieldValues:{{Model:'X'}}}}").StatusCode);
+            Assert.Equal(401, Post("UpdateFields", $"{{UserName:'admin',ProjectName:'Assets',RecordId:{id},fieldValues:{{Model:'X'}}}}", user: null).StatusCode);
             Assert.Equal("XPS", Value(id, F.Model));
         }
 
